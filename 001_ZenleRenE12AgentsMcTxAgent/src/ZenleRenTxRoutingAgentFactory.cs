@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Exchange.Data.Transport.Routing;
 using Microsoft.Exchange.Data.Transport;
+using McOxComInvoker;
 
 namespace ZenleRen.E12Agents.McTxAgent
 {

@@ -9,7 +9,7 @@ using System.Reflection;
 
 namespace RenmeTix
 {
-    public enum ZenleRenLogType { Info = 0, Warning, Critical };
+    public enum ZenleRenLogType { Info = 0, Warning, Critical, Error };
 
     public static class ZenleRenDebugClass
     {
