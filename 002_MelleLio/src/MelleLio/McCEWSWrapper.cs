@@ -291,7 +291,7 @@ namespace MelleLio
                     iRetCode = getAllFldrsItems(lSubFldrs, bRecursive);
                 }
             }
-            return iRetCode;
+            return m_allItemList.Count;
         }
 
 
