@@ -10,10 +10,8 @@ namespace McOxComInvoker
     {
         public delegate void AsyncCompletionCallback();
 
-        public ComProxy(Guid clsid) { Clsid = clsid; }
-
-        /// <summary>The engine's COM class.</summary>
-        public Guid Clsid { get; private set; }
+        /// <summary>Takes the CLSID of the engine's COM server, which this machine can't create.</summary>
+        public ComProxy(Guid clsid) { }
 
         /// <summary>The filter of the last message handed to the engine; 0 until one is.</summary>
         public short LastFilter { get; private set; }
