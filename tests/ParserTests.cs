@@ -22,11 +22,16 @@ public class ParserTests : TestFolder
         return parser.ParseMail(Path.Combine(Folder, fileName).Replace('/', '\\'), out nBodyLength, out strBodyType, out strTo, out strCC);
     }
 
+    private void SetTrace(int level)
+    {
+        SetValue(TraceKey, "level", level);
+        SetValue(TraceKey, "merpath", Folder);
+    }
+
     [Fact]
     public void ParseMail_returns_the_fields_writes_body_and_attachment_and_logs_with_the_trace_key()
     {
-        SetValue(TraceKey, "level", 1);
-        SetValue(TraceKey, "merpath", Folder);
+        SetTrace(1);
         int nBodyLength;
         string strBodyType, strTo, strCC;
 
@@ -66,8 +71,7 @@ public class ParserTests : TestFolder
     [Fact]
     public void Nothing_is_logged_with_level_0()
     {
-        SetValue(TraceKey, "level", 0);
-        SetValue(TraceKey, "merpath", Folder);
+        SetTrace(0);
         int nBodyLength;
         string strBodyType, strTo, strCC;
 
@@ -79,8 +83,7 @@ public class ParserTests : TestFolder
     [Fact]
     public void The_log_is_rolled_over_once_past_1000000_bytes()
     {
-        SetValue(TraceKey, "level", 1);
-        SetValue(TraceKey, "merpath", Folder);
+        SetTrace(1);
         File.WriteAllText(Path.Combine(Folder, "McGSEMailParser.txt"), new string('x', 1000000));
         int nBodyLength;
         string strBodyType, strTo, strCC;
