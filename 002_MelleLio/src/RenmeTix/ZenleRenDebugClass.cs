@@ -115,7 +115,7 @@ namespace RenmeTix
             try
             {
                 // GetDebugLogPath re-reads the registry on every call, so a changed "merpath"
-                // takes effect without a restart; an empty path skips logging silently.
+                // takes effect without a restart; an empty one keeps the folder set up at start.
                 if (IsDebugLoggingEnabled() && GetDebugLogPath())
                 {
                     bool bExists = System.IO.Directory.Exists(m_strLogFileFolderAlone);
@@ -165,8 +165,14 @@ namespace RenmeTix
                 try
                 {
                     StreamWriter sw = File.AppendText(strLogFilePath);
-                    sw.WriteLine(strCompleteMessage);
-                    sw.Close();
+                    try
+                    {
+                        sw.WriteLine(strCompleteMessage);
+                    }
+                    finally
+                    {
+                        sw.Close();
+                    }
                     // The size check runs after the append, so the file rolls once it has already
                     // passed 1,000,000 bytes and the entry that crossed the limit stays in the
                     // renamed file.
@@ -202,10 +208,11 @@ namespace RenmeTix
 
         private static string GetCurrentDateAndTime()
         {
-            int nYear = DateTime.Now.Year;
-            int nMonth = DateTime.Now.Month;
-            int nDay = DateTime.Now.Day;
-            TimeSpan TimeSpanVar = DateTime.Now.TimeOfDay;
+            DateTime dtNow = DateTime.Now;
+            int nYear = dtNow.Year;
+            int nMonth = dtNow.Month;
+            int nDay = dtNow.Day;
+            TimeSpan TimeSpanVar = dtNow.TimeOfDay;
             string strDateAndTimeForLogging = "";
             // Month and day carry no padding or year, e.g. "3:7, 14:05:09.1234567", so rolled
             // files from different years can share a name and rely on the numeric suffix.
@@ -234,9 +241,16 @@ namespace RenmeTix
             }
             // The cast assumes "level" is stored as a DWORD; any other type throws
             // InvalidCastException, which callers turn into an event-log entry.
-            int nLevel = (int)traceKey.GetValue("level", 0);
-            traceKey.Close();
-            masterKey.Close();
+            int nLevel;
+            try
+            {
+                nLevel = (int)traceKey.GetValue("level", 0);
+            }
+            finally
+            {
+                traceKey.Close();
+                masterKey.Close();
+            }
             if (nLevel == 0)
             {
                 return false;
@@ -304,10 +318,15 @@ namespace RenmeTix
             {
                 lock (m_CriticalSection)
                 {
-                    m_strLogFileFolderAlone = GetMERPath();
-                    if(m_strLogFileFolderAlone==null||m_strLogFileFolderAlone.Length==0)
+                    string strMERPath = GetMERPath();
+                    if(strMERPath==null)
                     {
                         return false;
+                    }
+                    // An empty "merpath" keeps the folder that the static constructor set up.
+                    if(strMERPath.Length!=0)
+                    {
+                        m_strLogFileFolderAlone = strMERPath;
                     }
                     m_strLogFileNameAloneWithExtn = "\\MelleLio.txt";
                     m_strLogFileFullPath = m_strLogFileFolderAlone + m_strLogFileNameAloneWithExtn;

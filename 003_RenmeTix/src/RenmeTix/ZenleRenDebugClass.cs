@@ -108,8 +108,8 @@ namespace RenmeTix
             try
             {
                 // Both checks read the registry on every call, so tracing can be switched on or
-                // off without a restart. Nothing is written unless "level" is non-zero and
-                // "merpath" is set, so the DebugLogs fallback is never used.
+                // off without a restart. Nothing is written unless "level" is non-zero; an empty
+                // "merpath" keeps the folder set up by the class constructor.
                 if (IsDebugLoggingEnabled() == true &&
                     GetDebugLogPath() == true)
                 {
@@ -165,8 +165,14 @@ namespace RenmeTix
                 try
                 {
                     StreamWriter swLogFile = File.AppendText(strLogFilePath);
-                    swLogFile.WriteLine(strLogLine);
-                    swLogFile.Close();
+                    try
+                    {
+                        swLogFile.WriteLine(strLogLine);
+                    }
+                    finally
+                    {
+                        swLogFile.Close();
+                    }
 
                     FileInfo logFileInfo = new FileInfo(m_strLogFileFullPath);
                     // The size is read from the current full path after the append; when it is
@@ -209,13 +215,14 @@ namespace RenmeTix
         /// </summary>
         private static string GetCurrentDateAndTime()
         {
-            // The year is read but never used, and DateTime.Now is read several times, so the
-            // parts can come from slightly different instants around midnight.
-            int nYear = DateTime.Now.Year;
-            int nMonth = DateTime.Now.Month;
-            int nDay = DateTime.Now.Day;
+            // The year is read but never used. DateTime.Now is read once, so date and time
+            // agree around midnight.
+            DateTime dtNow = DateTime.Now;
+            int nYear = dtNow.Year;
+            int nMonth = dtNow.Month;
+            int nDay = dtNow.Day;
 
-            TimeSpan span1 = DateTime.Now.TimeOfDay;
+            TimeSpan span1 = dtNow.TimeOfDay;
 
             string strDateAndTime = "";
 		        
@@ -245,9 +252,16 @@ namespace RenmeTix
 
             // GetValue returns a boxed object; this cast throws if "level" is stored as a string,
             // and that exception reaches the caller's catch.
-            int nLevel = (int)OurKey.GetValue("level", 0);
-            OurKey.Close();
-            LocMach.Close();
+            int nLevel;
+            try
+            {
+                nLevel = (int)OurKey.GetValue("level", 0);
+            }
+            finally
+            {
+                OurKey.Close();
+                LocMach.Close();
+            }
 
             if (nLevel == 0)
             {
@@ -313,12 +327,16 @@ namespace RenmeTix
             {
                 lock(ZenleRenDebugClass.m_CriticalSection)
                 {
-                    ZenleRenDebugClass.m_strLogFileFolderAlone  = GetMERPath();
+                    string strMERPath = GetMERPath();
 
-                    if (ZenleRenDebugClass.m_strLogFileFolderAlone == null ||
-                        ZenleRenDebugClass.m_strLogFileFolderAlone.Length == 0)
+                    if (strMERPath == null)
                     {
                         return false;
+                    }
+                    // An empty "merpath" keeps the folder that the class constructor set up.
+                    if (strMERPath.Length != 0)
+                    {
+                        ZenleRenDebugClass.m_strLogFileFolderAlone = strMERPath;
                     }
 
                     // Rebuilt on every call from the current "merpath", so a change in the
