@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
 using System.Xml.Linq;
 using MelleLio;
 using Xunit;
@@ -89,15 +91,16 @@ public class EwsTests : TestFolder
     }
 
     [Theory]
-    [InlineData(false, new[] { "a" })]
-    [InlineData(true, new[] { "a", "b", "c" })]
-    public void Public_folder_walk_returns_its_posts_and_its_subfolders_when_recursive(bool recursive, string[] subjects)
+    [InlineData("A", false, new[] { "a" })]
+    [InlineData("A", true, new[] { "a", "b", "c" })]
+    [InlineData("A/X", true, new string[0])]  // no such folder
+    public void Public_folder_walk_returns_its_posts_and_its_subfolders_when_recursive(string folder, bool recursive, string[] subjects)
     {
         Put("PublicFolders/A", "1.eml", "a");
         Put("PublicFolders/A/B", "2.eml", "b");
         Put("PublicFolders/A/B/C", "3.eml", "c");
         IMcEWSInterface ews = Connect();
-        ews.initPubFolder("A", recursive);
+        ews.initPubFolder(folder, recursive);
 
         Assert.Equal(subjects, Walk(ews).Select(item => item.strAProps[0]).OrderBy(s => s));
     }
@@ -138,6 +141,16 @@ public class EwsTests : TestFolder
 
         Assert.Equal(mime, File.ReadAllText(path));
         Assert.Equal("IPM.Post.EmailList", File.ReadAllText(path + ".class"));
+    }
+
+    [Fact]
+    public void The_server_certificate_may_have_an_untrusted_root_but_not_another_name()
+    {
+        Connect();
+        RemoteCertificateValidationCallback check = ServicePointManager.ServerCertificateValidationCallback;
+
+        Assert.True(check(null, null, null, SslPolicyErrors.RemoteCertificateChainErrors));
+        Assert.False(check(null, null, null, SslPolicyErrors.RemoteCertificateChainErrors | SslPolicyErrors.RemoteCertificateNameMismatch));
     }
 
     [Fact]

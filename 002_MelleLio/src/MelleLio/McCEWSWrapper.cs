@@ -51,8 +51,8 @@ namespace MelleLio
             if (sslPolicyErrors == System.Net.Security.SslPolicyErrors.None)
                 return true;
 
-            if ((sslPolicyErrors & System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors)
-                == System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors)
+            //chain errors alone; with a name mismatch or a missing certificate the server is not trusted
+            if (sslPolicyErrors == System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors)
             {
                 if (chain != null && chain.ChainStatus != null)
                 {
@@ -157,7 +157,7 @@ namespace MelleLio
             catch (Exception e)
             {
                 RenmeTix.ZenleRenDebugClass.LogMessage("Exception: " + e.Message);
-
+                iRetCode = McEFAIL;
             }
             return iRetCode;
         }
@@ -323,6 +323,7 @@ namespace MelleLio
                     String[] pubFldrs = strPubFolder.Split('/');
                     foreach (String pubFldr in pubFldrs)
                     {
+                        pFldrId = null;
                         //Loop each of the folders and compare with the string
                         foreach (Folder fldr in ffldrsResults)
                         {
@@ -333,6 +334,10 @@ namespace MelleLio
                                 pFldrId = fldr.Id;
                                 break;
                             }
+                        }
+                        if (pFldrId == null)
+                        {
+                            throw new Exception("public folder " + pubFldr + " not found");
                         }
                         ffldrsResults = m_es.FindFolders(pSrchFldrId, fldrView);
                     }
@@ -687,6 +692,9 @@ namespace MelleLio
             catch (Exception e)
             {
                 RenmeTix.ZenleRenDebugClass.LogMessage("loadNextItemList exception: " + e.Message);
+                m_tmpAptList.Clear();
+                m_tmpMItemList.Clear();
+                m_tmpPostList.Clear();
                 iRetCode = McEFAIL;
             }
             return iRetCode;
