@@ -28,7 +28,7 @@ public class AgentTests : TestFolder
         SmtpReceiveAgent agent = factory.CreateAgent(Server);
         ReceiveMessageEventSource source = new ReceiveMessageEventSource();
 
-        agent.RaiseEndOfData(source, new EndOfDataEventArgs(new SmtpSession(IPAddress.Parse("127.0.0.4")), Mail("user", "")));
+        agent.RaiseEndOfData(source, new EndOfDataEventArgs(new SmtpSession(IPAddress.Parse("127.0.0.4")), Mail("", "")));
 
         Assert.Equal((short)McScanFilter.McFANTISPAM, factory.m_comProxy.LastFilter);
         Assert.False(source.Disconnected);
@@ -38,8 +38,8 @@ public class AgentTests : TestFolder
     [Theory]
     [InlineData("127.0.0.3", "user", "", true)]   // denied IP: session dropped
     [InlineData("127.0.0.2", "user", "", false)]  // allowed IP
-    [InlineData("127.0.0.4", "", "", false)]      // the code takes an empty authenticator for an authenticated session
-    [InlineData("127.0.0.4", "user", "X-MS-Exchange-Organization-SCL: -1\r\n", false)]
+    [InlineData("127.0.0.4", "user", "", false)]  // authenticated session
+    [InlineData("127.0.0.4", "", "X-MS-Exchange-Organization-SCL: -1\r\n", false)]
     public void Receive_agent_leaves_the_message_unscanned(string clientIP, string authenticator, string headers, bool dropped)
     {
         ZenleRenTxAgentFactory factory = new ZenleRenTxAgentFactory();

@@ -96,7 +96,7 @@ namespace ZenleRen.E12Agents.McTxAgent
                     return;
                 }
 
-                if (eodArgs.MailItem.OriginalAuthenticator == "")
+                if (eodArgs.MailItem.OriginalAuthenticator != "")
                 {
                     RenmeTix.ZenleRenDebugClass.LogMessage(ZenleRenLogType.Info, "AS filter is not reqd, as this mail is from an Authenticated session ");
                     return;

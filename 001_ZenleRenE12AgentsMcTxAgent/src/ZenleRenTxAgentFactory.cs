@@ -24,8 +24,9 @@ namespace ZenleRen.E12Agents.McTxAgent
             {
                 m_comProxy = new ComProxy(loggerClsid);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ZenleRenDebugClass.LogMessage(ZenleRenLogType.Error, "ComProxy creation failed " + ex.ToString());
             }
         }
 

@@ -116,12 +116,13 @@ namespace ZenleRen.E12Agents.McTxAgent
                             string[] szStampParts = szAVStamp.Split(';');
 
                             string szSWType = szStampParts[0]; 
-                            string szVersionNo = szStampParts[1];
-                            string szScanREsult = szStampParts[2];
-                            string szScanResult = szStampParts[3];
+                            // a missing field reads as empty and a version that is no number as -1, so such a stamp is scanned
+                            string szVersionNo = szStampParts.Length > 1 ? szStampParts[1] : "";
+                            string szScanREsult = szStampParts.Length > 2 ? szStampParts[2] : "";
+                            string szScanResult = szStampParts.Length > 3 ? szStampParts[3] : "";
 
                             int nVersionNo = -1;
-                            nVersionNo = int.Parse(szVersionNo);
+                            nVersionNo = int.TryParse(szVersionNo, out nVersionNo) ? nVersionNo : -1;
                             if (szScanREsult.Equals("0")) //i.e. Clean or Msg was not scanned due to DBS
                             {
                                 // mail is clean so stop scanning if PD is same as in mail header else start scanning

@@ -19,8 +19,9 @@ namespace ZenleRen.E12Agents.McTxAgent
             {
                 m_comProxy = new ComProxy(loggerClsid);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.Error, "ComProxy creation failed " + ex.ToString());
             }
         }
 
