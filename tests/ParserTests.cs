@@ -48,11 +48,14 @@ public class ParserTests : TestFolder
     }
 
     [Fact]
-    public void ParseMail_of_a_missing_file_returns_false()
+    public void ParseMail_of_a_missing_file_or_a_mail_it_cannot_parse_returns_false()
     {
         int nBodyLength;
         string strBodyType, strTo, strCC;
         Assert.False(Parse("missing.eml", null, out nBodyLength, out strBodyType, out strTo, out strCC));
+
+        File.WriteAllText(Path.Combine(Folder, "nofrom.eml"), "To: bob@example.com\r\nSubject: s\r\n\r\nbody\r\n");
+        Assert.False(Parse("nofrom.eml", null, out nBodyLength, out strBodyType, out strTo, out strCC));
     }
 
     [Fact]

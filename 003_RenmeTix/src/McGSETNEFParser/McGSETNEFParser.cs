@@ -38,12 +38,13 @@ namespace McGSETNEFParser
             strTo = "";
             strCC = "";
             nBodyLength = 0;
+            FileStream fsIn = null;
             try
             {
                 ZenleRenDebugClass.LogMessage("File path to process is : " + strPath);
                 // Opened with FileMode.Open only, so a missing file throws and the method returns
-                // false. The stream is closed only on the success path.
-                FileStream fsIn = new FileStream(strPath, FileMode.Open);
+                // false. The stream is closed in the finally block on every path.
+                fsIn = new FileStream(strPath, FileMode.Open);
                 
                 
                 //find length
@@ -76,12 +77,18 @@ namespace McGSETNEFParser
                 ZenleRenDebugClass.LogMessage(ZenleRenLogType.Critical, "Error in ParseMail : " + swx.ToString ());
                 bRet = false;
             }
+            finally
+            {
+                if (fsIn != null)
+                {
+                    fsIn.Close();
+                }
+            }
             return bRet;
         }
 
         /// <summary>
-        /// Errors here are logged and swallowed, so ParseMail still returns true with whatever
-        /// fields were already filled.
+        /// Errors here are logged and thrown on, so ParseMail returns false.
         /// </summary>
         internal void parseMime(Stream inputStream, string strTempPath, ref string strBodyData, ref string strBodyType, ref string strTo, ref string strCC)
         {
@@ -182,6 +189,7 @@ namespace McGSETNEFParser
                 StreamReader reader = new StreamReader(stream);
 
                 strBodyData = reader.ReadToEnd();
+                reader.Close();
                 ZenleRenDebugClass.LogMessage("Body Length is   : " + strBodyData.Length.ToString());
                 ZenleRenDebugClass.LogMessage("Body Charset is  : " + message.Body.CharsetName);
                 ZenleRenDebugClass.LogMessage("Original Body is : " + strBodyData);
@@ -222,10 +230,16 @@ namespace McGSETNEFParser
                     ZenleRenDebugClass.LogMessage("Writing Contents of the file       : " + attachment.FileName.ToString());
                     
                     // The buffer size comes from the stream's Length, so the content stream must
-                    // support seeking. A single Read may return fewer bytes than requested.
+                    // support seeking. A single Read may return fewer bytes than requested, so it
+                    // reads until the buffer is full or the stream ends.
                     byte[] fileContents = new byte[attachmentStream.Length];
 
-                    attachmentStream.Read(fileContents, 0, (int)attachmentStream.Length);
+                    int nRead = 0, nCount;
+                    while (nRead < fileContents.Length && (nCount = attachmentStream.Read(fileContents, nRead, fileContents.Length - nRead)) > 0)
+                    {
+                        nRead += nCount;
+                    }
+                    attachmentReader.Close();
 
                     // Path.GetFileName strips any folder parts of the sender-supplied name. If two
                     // attachments have the same name, the later one overwrites the earlier.
@@ -245,6 +259,7 @@ namespace McGSETNEFParser
             catch (System.SystemException swx)
             {
                 ZenleRenDebugClass.LogMessage("error in parsemime : " + swx.ToString());
+                throw;
             }
         }
 
