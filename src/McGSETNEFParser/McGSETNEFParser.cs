@@ -49,14 +49,14 @@ namespace McGSETNEFParser
                 
                 //find length
                 fsIn.Seek( 0, SeekOrigin.Begin );
-                long lxTmp = fsIn.Position;
+                long lStartPosition = fsIn.Position;
 
                 fsIn.Seek( 0, SeekOrigin.End );
-                long lxLength = fsIn.Position;
+                long lEndPosition = fsIn.Position;
 
                 // Position at the end minus position at the start; this is the file size, used
                 // only for logging.
-                long lLen = lxLength - lxTmp;
+                long lLen = lEndPosition - lStartPosition;
                 ZenleRenDebugClass.LogMessage("File length is : " + lLen.ToString());
 
 
@@ -95,11 +95,11 @@ namespace McGSETNEFParser
             try
             {
                 ZenleRenDebugClass.LogMessage("loading mime");
-                MimeDocument mimerDocument = new MimeDocument();
-                mimerDocument.Load(inputStream, CachingMode.Copy);
+                MimeDocument mimeDocument = new MimeDocument();
+                mimeDocument.Load(inputStream, CachingMode.Copy);
 
                 ZenleRenDebugClass.LogMessage("loaded mime, now create emailmessage");
-                EmailMessage message = EmailMessage.Create(mimerDocument);
+                EmailMessage message = EmailMessage.Create(mimeDocument);
 
                 EmailRecipientCollection toRecipients = message.To;
                 StringBuilder sbTo = new StringBuilder();

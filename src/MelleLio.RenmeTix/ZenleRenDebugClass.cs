@@ -212,14 +212,14 @@ namespace RenmeTix
             int nYear = dtNow.Year;
             int nMonth = dtNow.Month;
             int nDay = dtNow.Day;
-            TimeSpan TimeSpanVar = dtNow.TimeOfDay;
+            TimeSpan timeOfDay = dtNow.TimeOfDay;
             string strDateAndTimeForLogging = "";
             // Month and day carry no padding or year, e.g. "3:7, 14:05:09.1234567", so rolled
             // files from different years can share a name and rely on the numeric suffix.
             strDateAndTimeForLogging = nMonth.ToString();
             strDateAndTimeForLogging = strDateAndTimeForLogging + ":" + nDay.ToString();
             strDateAndTimeForLogging += ", ";
-            strDateAndTimeForLogging += TimeSpanVar.ToString();
+            strDateAndTimeForLogging += timeOfDay.ToString();
             return strDateAndTimeForLogging;
 
         }
@@ -294,10 +294,10 @@ namespace RenmeTix
         {
             try
             {
-                const short EVENTID_TRACE_DBGLOG_FLD_WRTIE_FAILED = 234;
+                const short EVENTID_TRACE_DBGLOG_FLD_WRITE_FAILED = 234;
                 // Writes under the "Microsoft Exchange Transport" source; if that source is
                 // unregistered and cannot be created, the failure only reaches the console.
-                System.Diagnostics.EventLog.WriteEntry("Microsoft Exchange Transport", strDescription, System.Diagnostics.EventLogEntryType.Error, EVENTID_TRACE_DBGLOG_FLD_WRTIE_FAILED);
+                System.Diagnostics.EventLog.WriteEntry("Microsoft Exchange Transport", strDescription, System.Diagnostics.EventLogEntryType.Error, EVENTID_TRACE_DBGLOG_FLD_WRITE_FAILED);
             }
 
             catch (Exception exp)

@@ -10,7 +10,7 @@ namespace MelleLio
     /// </summary>
     class EWSTraceListener : ITraceListener
     {
-        static int ifleNumber;
+        static int fileNumber;
         public void Trace(string traceType, string traceMessage)
         {
             CreateXMLTextFile(traceType, traceMessage.ToString());
@@ -30,7 +30,7 @@ namespace MelleLio
             {
                 // Content that is not well-formed XML is saved as text under a numbered name; the
                 // counter is static and not thread-safe.
-                File.WriteAllText(fileName + (ifleNumber++) + ".txt",traceContent);
+                File.WriteAllText(fileName + (fileNumber++) + ".txt",traceContent);
             }
         }
     }

@@ -129,13 +129,13 @@ namespace MelleLio
                 m_es.ImpersonatedUserId = impUsrId;
 
                 RegistryKey local = Registry.LocalMachine;
-                RegistryKey OntapKey = local.OpenSubKey(
+                RegistryKey onDemandKey = local.OpenSubKey(
                                     @"SOFTWARE\ZenleRen\GroupShield for Exchange\OnDemand", RegistryKeyPermissionCheck.ReadSubTree);
-                if (OntapKey != null)
+                if (onDemandKey != null)
                 {
-                    m_uMaxOffset = (int)OntapKey.GetValue("MultiplesOf", m_uMaxOffset);
+                    m_uMaxOffset = (int)onDemandKey.GetValue("MultiplesOf", m_uMaxOffset);
                     RenmeTix.ZenleRenDebugClass.LogMessage("Number of items to load for each ews call: " + m_uMaxOffset.ToString());
-                    OntapKey.Close();
+                    onDemandKey.Close();
                 }
                 //Automatically redirect the traffic incase of failovers
                 m_es.AutodiscoverUrl(m_strUser);
@@ -513,13 +513,13 @@ namespace MelleLio
                 FindFoldersResults ffldrsResults;
                 getFolderResults(out ffldrsResults);
 
-                Boolean bAlltimeFind = false;
+                Boolean bAllItemsFound = false;
                 foreach (Folder folder in ffldrsResults.Folders)
                 {
                     RenmeTix.ZenleRenDebugClass.LogMessage("getAllItems Folder: " + folder.DisplayName);
                     if (folder.DisplayName == "AllItems")
                     {
-                        bAlltimeFind = true;
+                        bAllItemsFound = true;
                         Folder fldr = Folder.Bind(m_es, folder.Id);
                         numItems = getAllItemsList(fldr.Id);
                         RenmeTix.ZenleRenDebugClass.LogMessage("getAllItemsList returned: " + numItems.ToString());
@@ -527,7 +527,7 @@ namespace MelleLio
                     }
 
                 }
-                if (bAlltimeFind == false)
+                if (bAllItemsFound == false)
                 {
                     Mailbox mbx = new Mailbox(m_strMailId);
                     FolderId msgRootId = new FolderId(WellKnownFolderName.MsgFolderRoot, mbx);

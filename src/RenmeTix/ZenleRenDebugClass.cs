@@ -222,14 +222,14 @@ namespace RenmeTix
             int nMonth = dtNow.Month;
             int nDay = dtNow.Day;
 
-            TimeSpan span1 = dtNow.TimeOfDay;
+            TimeSpan timeOfDay = dtNow.TimeOfDay;
 
             string strDateAndTime = "";
 		        
             strDateAndTime = nMonth.ToString();
             strDateAndTime = strDateAndTime + ":" + nDay.ToString();
             strDateAndTime += ", ";
-            strDateAndTime += span1.ToString();
+            strDateAndTime += timeOfDay.ToString();
 
             return strDateAndTime;
         }
@@ -242,9 +242,9 @@ namespace RenmeTix
         private static bool IsDebugLoggingEnabled()
         {
             RegistryKey LocMach = Registry.LocalMachine;
-            RegistryKey OurKey = LocMach.OpenSubKey(@"SOFTWARE\Wow6432Node\ZenleRen\GroupShield for Exchange\trace", RegistryKeyPermissionCheck.ReadSubTree);
+            RegistryKey traceKey = LocMach.OpenSubKey(@"SOFTWARE\Wow6432Node\ZenleRen\GroupShield for Exchange\trace", RegistryKeyPermissionCheck.ReadSubTree);
 
-            if (OurKey == null)
+            if (traceKey == null)
             {
                 LocMach.Close();
                 return false;
@@ -255,11 +255,11 @@ namespace RenmeTix
             int nLevel;
             try
             {
-                nLevel = (int)OurKey.GetValue("level", 0);
+                nLevel = (int)traceKey.GetValue("level", 0);
             }
             finally
             {
-                OurKey.Close();
+                traceKey.Close();
                 LocMach.Close();
             }
 
@@ -280,9 +280,9 @@ namespace RenmeTix
             try
             {
                 RegistryKey LocMach = Registry.LocalMachine;
-                RegistryKey OurKey = LocMach.OpenSubKey(@"SOFTWARE\Wow6432Node\ZenleRen\GroupShield for Exchange\trace", RegistryKeyPermissionCheck.ReadSubTree);
+                RegistryKey traceKey = LocMach.OpenSubKey(@"SOFTWARE\Wow6432Node\ZenleRen\GroupShield for Exchange\trace", RegistryKeyPermissionCheck.ReadSubTree);
 
-                if (OurKey == null)
+                if (traceKey == null)
                 {
                     LocMach.Close();
                     return "";
@@ -290,9 +290,9 @@ namespace RenmeTix
 
                 // Returns null if an exception is thrown before this assignment, and "" when the
                 // key is missing. Callers must handle both.
-                path = (string)OurKey.GetValue("merpath", "");
+                path = (string)traceKey.GetValue("merpath", "");
 
-                OurKey.Close();
+                traceKey.Close();
                 LocMach.Close();
             }
             catch (Exception exception)

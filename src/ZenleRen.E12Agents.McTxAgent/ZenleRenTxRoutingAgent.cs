@@ -118,12 +118,12 @@ namespace ZenleRen.E12Agents.McTxAgent
                             string szSWType = szStampParts[0]; 
                             // a missing field reads as empty and a version that is no number as -1, so such a stamp is scanned
                             string szVersionNo = szStampParts.Length > 1 ? szStampParts[1] : "";
-                            string szScanREsult = szStampParts.Length > 2 ? szStampParts[2] : "";
+                            string szHitCount = szStampParts.Length > 2 ? szStampParts[2] : "";
                             string szScanResult = szStampParts.Length > 3 ? szStampParts[3] : "";
 
                             int nVersionNo = -1;
                             nVersionNo = int.TryParse(szVersionNo, out nVersionNo) ? nVersionNo : -1;
-                            if (szScanREsult.Equals("0")) //i.e. Clean or Msg was not scanned due to DBS
+                            if (szHitCount.Equals("0")) //i.e. Clean or Msg was not scanned due to DBS
                             {
                                 // mail is clean so stop scanning if PD is same as in mail header else start scanning
                                 RenmeTix.ZenleRenDebugClass.LogMessage(ZenleRenLogType.Info, "DAT's versions on this machine is : " + m_nScannerVersion.ToString());
