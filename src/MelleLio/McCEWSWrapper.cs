@@ -625,7 +625,7 @@ namespace MelleLio
                 Item[] mItemArray = new Item[imax];
                 m_allItemList.CopyTo(0, mItemArray, 0, imax);
                 m_allItemList.RemoveRange(0, imax);
-                m_bMoreAvailable = (m_allItemList.Count > 0) ? true : false;
+                m_bMoreAvailable = m_allItemList.Count > 0;
 
                 //It is important to load attachments properties only if they are present
                 /*** moving logic here to group the same kind of objects together for multi call ***/

@@ -222,8 +222,8 @@ namespace ZenleRen.E12Agents.McTxAgent
             }
 
             //reading the values, with defaults
-            s_nUpdateTransportAVStamp = (int)key.GetValue("UpdateTransportAVStamp", (int)1);
-            s_nScannerVersion = (int)key.GetValue("Version", (int)0);
+            s_nUpdateTransportAVStamp = (int)key.GetValue("UpdateTransportAVStamp", 1);
+            s_nScannerVersion = (int)key.GetValue("Version", 0);
 
             if (s_nScannerVersion == 0)
             {
